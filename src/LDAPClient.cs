@@ -59,7 +59,7 @@ namespace TALRETRA.LDAPSync
 
                         csv.Configuration.MissingFieldFound = (headerNames, index, context) =>
                         {
-                            LoggingHelper.logger.Debug($"Field with names ['{string.Join("', '", headerNames)}'] at index '{index}' was not found."); ;
+                            LoggingHelper.logger.Debug($"Field with names ['{string.Join("', '", headerNames ?? new string[0])}'] at index '{index}' was not found."); ;
                         };
 
                         // Rows whose second column starts with "INTEGER" are skipped before
