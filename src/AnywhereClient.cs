@@ -267,9 +267,7 @@ namespace TALRETRA.LDAPSync
                     }
                     catch (Exception ex)
                     {
-                        // This message says "create" although the failure happened during a
-                        // delete.
-                        LoggingHelper.logger.Info("Unable to create Conferences | " + ex.Message);
+                        LoggingHelper.logger.Info("Unable to delete Conferences | " + ex.Message);
                         AccessTokenMemory.access_token = null;
                         return null;
                     }

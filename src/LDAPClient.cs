@@ -93,9 +93,8 @@ namespace TALRETRA.LDAPSync
 
                         LoggingHelper.logger.Debug("Found " + CDRs.Count() + " users in CSV");
 
-                        // A record that throws in a step ending in break stops the whole loop
-                        // rather than skipping one row. Users read before that point are still
-                        // returned.
+                        // A record that throws in a step ending in continue is skipped alone;
+                        // the rows after it are still read.
                         foreach (Models.CSVUserModel userResults in CDRs)
                         {
                             LDAPUser user = new LDAPUser();
@@ -104,8 +103,8 @@ namespace TALRETRA.LDAPSync
                             try
                             {
                                 // A mail value without '@' makes mailArray[1] throw. That is
-                                // rethrown, logged, and then ends the loop. For example, "anna"
-                                // stops the import at that row.
+                                // rethrown, logged, and the row is skipped. For example, "anna"
+                                // skips that row.
                                 if (userResults.Mail != null)
                                 {
                                     user.Mail = userResults.Mail.ToLower().Trim();
@@ -126,7 +125,7 @@ namespace TALRETRA.LDAPSync
                                 // SAMAccountName is never set in this CSV path, so these log lines
                                 // end with an empty or null name.
                                 LoggingHelper.logger.Debug("Attribute mail not set for user " + user.SAMAccountName);
-                                break;
+                                continue;
                             }
                             try
                             {
@@ -171,7 +170,7 @@ namespace TALRETRA.LDAPSync
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("Attribute givenName not set for user " + user.SAMAccountName);
-                                break;
+                                continue;
                             }
                             try
                             {
@@ -183,7 +182,7 @@ namespace TALRETRA.LDAPSync
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("Attribute sn set for user " + user.SAMAccountName);
-                                break;
+                                continue;
                             }
                             try
                             {
@@ -197,20 +196,14 @@ namespace TALRETRA.LDAPSync
                                 LoggingHelper.logger.Debug("Attribute displayName not set for user " + user.SAMAccountName);
                             }
 
-                            // PINLength is shared across the loop. Taking a host PIN from the CSV
-                            // changes it for every later generated PIN. For example, "123456"
-                            // switches later users from 4 to 6 digits.
                             string LDAPHostPIN;
                             try
                             {
-                                // A null VmrHostPin passes this test, and the null then reaches
-                                // .Length and throws. The catch generates a new PIN of the current
-                                // length.
-                                if (userResults.VmrHostPin != "")
+                                // A null or empty VmrHostPin gets a new PIN of PINLength.
+                                if (!string.IsNullOrEmpty(userResults.VmrHostPin))
                                 {
                                     LDAPHostPIN = userResults.VmrHostPin;
                                     LoggingHelper.logger.Debug("Got Host Pin from CSV " + user.SAMAccountName);
-                                    PINLength = LDAPHostPIN.Length;
                                 }
                                 else
                                 {
@@ -233,7 +226,7 @@ namespace TALRETRA.LDAPSync
                                     LDAPGuestPIN = userResults.VmrGuestPin;
                                     // A guest PIN is only kept when its length equals the host
                                     // PIN's length. Otherwise it is replaced by a generated PIN of
-                                    // the current PINLength.
+                                    // the host PIN's length.
                                     if ((LDAPGuestPIN.Length == LDAPHostPIN.Length))
                                     {
                                         LoggingHelper.logger.Debug("Got Guest Pin from CSV " + user.SAMAccountName);
@@ -241,19 +234,19 @@ namespace TALRETRA.LDAPSync
                                     else
                                     {
                                         LoggingHelper.logger.Debug("Guest Pin Length in CSV does not match Host Pin for user " + user.SAMAccountName);
-                                        LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                        LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                                     }
                                 }
                                 else
                                 {
                                     LoggingHelper.logger.Debug("Creating new Guest Pin for user " + user.SAMAccountName);
-                                    LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                    LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("No Guest Pin from LDAP, creating new for user " + user.SAMAccountName);
-                                LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                             }
                             user.VmrGuestPin = LDAPGuestPIN;
 
@@ -302,9 +295,8 @@ namespace TALRETRA.LDAPSync
                     DirectoryEntry myLdapConnection = CreateDirectoryEntry();
                     DirectorySearcher search = new DirectorySearcher(myLdapConnection);
 
-                    // As in the CSV path, Split always yields at least one element, so a mail
-                    // clause is always added. An empty setting gives "(|(mail=*@))".
-                    string[] mailDomains = syncConfig.AppSettings.Settings["VMRMailFilter"].Value.Split(',');
+                    // Empty entries are dropped, so an empty setting adds no mail clause.
+                    string[] mailDomains = syncConfig.AppSettings.Settings["VMRMailFilter"].Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     string mailFilter = "";
                     if (mailDomains.Count() > 0)
                     {
@@ -329,9 +321,7 @@ namespace TALRETRA.LDAPSync
                     search.PropertiesToLoad.Add("proxyAddresses");
                     search.PropertiesToLoad.Add("mobile");
                     search.PropertiesToLoad.Add("telephoneNumber");
-                    // Sorting by mail makes the order of processing follow mail address. That
-                    // order matters because of the shared PINLength and the break statements
-                    // below.
+                    // Sorting by mail makes the order of processing follow mail address.
                     search.Sort = new SortOption("mail", System.DirectoryServices.SortDirection.Ascending);
                     string[] requiredProperties = new string[]
                         {
@@ -340,6 +330,7 @@ namespace TALRETRA.LDAPSync
                           "sAMAccountName",
                           "displayName",
                           syncConfig.AppSettings.Settings["LDAPHostPinAtribute"].Value,
+                          syncConfig.AppSettings.Settings["LDAPGuestPinAtribute"].Value,
                           "mail",
                           "proxyAddresses"
                         };
@@ -380,9 +371,8 @@ namespace TALRETRA.LDAPSync
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("Attribute mail not set for user " + user.SAMAccountName);
-                                // A missing mail, givenName or sn ends the loop, so all later
-                                // users in mail order are dropped from the result.
-                                break;
+                                // A missing mail, givenName or sn skips that user alone.
+                                continue;
                             }
                             try
                             {
@@ -427,7 +417,7 @@ namespace TALRETRA.LDAPSync
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("Attribute givenName not set for user " + user.SAMAccountName);
-                                break;
+                                continue;
                             }
                             try
                             {
@@ -439,7 +429,7 @@ namespace TALRETRA.LDAPSync
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("Attribute sn set for user " + user.SAMAccountName);
-                                break;
+                                continue;
                             }
                             try
                             {
@@ -463,9 +453,6 @@ namespace TALRETRA.LDAPSync
                                 {
                                     LDAPHostPIN = userResults.Properties[syncConfig.AppSettings.Settings["LDAPHostPinAtribute"].Value][0].ToString();
                                     LoggingHelper.logger.Debug("Got Host Pin from LDAP " + user.SAMAccountName);
-                                    // As in the CSV path, a host PIN read from the directory sets
-                                    // the length of every PIN generated afterwards.
-                                    PINLength = LDAPHostPIN.Length;
                                 }
                                 else
                                 {
@@ -493,19 +480,19 @@ namespace TALRETRA.LDAPSync
                                     else
                                     {
                                         LoggingHelper.logger.Debug("Guest Pin Length in LDAP does not match Host Pin for user " + user.SAMAccountName);
-                                        LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                        LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                                     }
                                 }
                                 else
                                 {
                                     LoggingHelper.logger.Debug("Creating new Guest Pin for user " + user.SAMAccountName);
-                                    LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                    LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 LoggingHelper.logger.Debug("No Guest Pin from LDAP, creating new for user " + user.SAMAccountName);
-                                LDAPGuestPIN = PIN.GenerateRandom(PINLength);
+                                LDAPGuestPIN = PIN.GenerateRandom(LDAPHostPIN.Length);
                             }
                             user.VmrGuestPin = LDAPGuestPIN;
 

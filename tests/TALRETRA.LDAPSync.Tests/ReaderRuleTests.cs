@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -35,6 +36,44 @@ namespace TALRETRA.LDAPSync.Tests
             Assert.Equal("example.com", user.MailSuffix);
             Assert.Matches("^[0-9]{4}$", user.VmrHostPin);
             Assert.Matches("^[0-9]{4}$", user.VmrGuestPin);
+        }
+
+        [Fact]
+        public async Task CsvRowWithBadMailIsSkippedAlone()
+        {
+            StandIns.SetSetting("CSVSource", StandIns.WriteCsv(
+                "a@example.com,A,A,A,,,,,",
+                "nomail,B,B,B,,,,,",
+                "c@example.com,C,C,C,,,,,"));
+
+            var users = await LDAPClient.GetCSVUsers();
+
+            Assert.Equal(new[] { "a@example.com", "c@example.com" }, users.Select(u => u.Mail));
+        }
+
+        [Fact]
+        public async Task CsvHostPinLeavesLaterGeneratedPinsAtTheSetLength()
+        {
+            StandIns.SetSetting("CSVSource", StandIns.WriteCsv(
+                "a@example.com,A,A,A,,,,123456,654321",
+                "b@example.com,B,B,B,,,,,"));
+
+            var users = await LDAPClient.GetCSVUsers();
+
+            Assert.Equal("123456", users[0].VmrHostPin);
+            Assert.Matches("^[0-9]{4}$", users[1].VmrHostPin);
+            Assert.Matches("^[0-9]{4}$", users[1].VmrGuestPin);
+        }
+
+        [Fact]
+        public async Task LdapEmptyMailFilterReadsTheGroupsMembersOfEveryDomain()
+        {
+            StandIns.StartDirectory();
+            StandIns.SetSetting("VMRMailFilter", "");
+
+            var users = await LDAPClient.GetLDAPUsers();
+
+            Assert.Equal(new[] { "anna.berg@example.com", "bjorn.dahl@example.com", "dina.foss@example.org" }, users.Select(u => u.Mail));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -40,9 +41,33 @@ namespace TALRETRA.LDAPSync.Tests
             return true;
         });
 
+        private static readonly Lazy<bool> directory = new Lazy<bool>(() =>
+        {
+            if (RunSlapdScript("start") != 0)
+                throw new InvalidOperationException("stubs/ldap/slapd.sh start failed");
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => RunSlapdScript("stop");
+            return true;
+        });
+
         public static void StartAnywhereApi()
         {
             _ = anywhereApi.Value;
+        }
+
+        /// <summary>Starts slapd with the stand-in directory's data, as the README does.</summary>
+        public static void StartDirectory()
+        {
+            _ = directory.Value;
+        }
+
+        private static int RunSlapdScript(string command)
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ldap", "slapd.sh");
+            using (var process = Process.Start("bash", "\"" + script + "\" " + command))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
         }
 
         public static void SetSetting(string key, string value)

@@ -15,6 +15,8 @@ namespace TALRETRA.LDAPSync.Tests
         public SyncTests()
         {
             StandIns.StartAnywhereApi();
+            foreach (GetConference room in AnywhereClient.GetConference().Result)
+                Assert.NotNull(AnywhereClient.DeleteConference(room.id).Result);
         }
 
         [Fact]
@@ -37,6 +39,23 @@ namespace TALRETRA.LDAPSync.Tests
             // The worker waits 4 hours for its next pass; the stop has to end that wait.
             var stop = Task.Run(() => LDAPServiceWorker.Start(false));
             Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(10))));
+        }
+
+        [Fact]
+        public void LdapPassCreatesRoomsForTheGroupsMembersInTheFilteredDomain()
+        {
+            StandIns.StartDirectory();
+            StandIns.SetSetting("CSVSource", "");
+            StandIns.SetSetting("VMRMailFilter", "example.com");
+
+            new RentatoAnywhereLDAPSyncService().OnDebug();
+            var rooms = StandIns.WaitForRooms("anna.berg@example.com", "bjorn.dahl@example.com");
+            LDAPServiceWorker.Start(false);
+
+            Assert.Equal("123456", (string)rooms["anna.berg@example.com"]["pin"]);
+            Assert.Equal("654321", (string)rooms["anna.berg@example.com"]["guest_pin"]);
+            Assert.Matches("^[0-9]{4}$", (string)rooms["bjorn.dahl@example.com"]["pin"]);
+            Assert.Matches("^[0-9]{4}$", (string)rooms["bjorn.dahl@example.com"]["guest_pin"]);
         }
     }
 }
