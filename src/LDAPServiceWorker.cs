@@ -43,7 +43,7 @@ namespace TALRETRA.LDAPSync
                 }
                 catch (Exception ex)
                 {
-                    LoggingHelper.logger.Info("Sync failed | " + ex.Message);
+                    LoggingHelper.logger.Info("Sync failed | " + ex.GetBaseException().Message);
                 }
             }
             while (!stopRequested.WaitOne(TimeSpan.FromHours(4)));
@@ -59,7 +59,7 @@ namespace TALRETRA.LDAPSync
             var map = new ExeConfigurationFileMap { ExeConfigFilename = directory + @"TALRETRA.LDAPSync.exe.config" };
             Configuration syncConfig = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
 
-            List<LDAPUser> users = string.IsNullOrEmpty(syncConfig.AppSettings.Settings["CSVSource"]?.Value)
+            List<LDAPUser> users = string.IsNullOrEmpty(syncConfig.AppSettings.Settings["CSVSource"].Value)
                 ? await LDAPClient.GetLDAPUsers()
                 : await LDAPClient.GetCSVUsers();
             if (users == null)

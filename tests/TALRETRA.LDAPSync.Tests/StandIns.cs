@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using TALRETRA.LDAPSync;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
