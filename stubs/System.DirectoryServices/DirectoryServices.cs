@@ -81,8 +81,7 @@ namespace System.DirectoryServices
             }
             finally
             {
-                if (connection.Connected)
-                    connection.Disconnect();
+                Disconnect(connection);
             }
             if (Sort != null)
             {
@@ -90,6 +89,26 @@ namespace System.DirectoryServices
                     StringComparer.OrdinalIgnoreCase).ToList();
             }
             return new SearchResultCollection(results);
+        }
+
+        /// <summary>
+        /// Novell's Disconnect sends an unbind and closes the socket before it aborts its reader
+        /// thread, which then races with that thread's own exit (a NullReferenceException, or a
+        /// Mono assertion). Binding anonymously first makes Disconnect skip the unbind, so the
+        /// reader is aborted while it still waits on the open socket.
+        /// </summary>
+        private static void Disconnect(LdapConnection connection)
+        {
+            if (!connection.Connected)
+                return;
+            try
+            {
+                connection.Bind(null, null);
+            }
+            finally
+            {
+                connection.Disconnect();
+            }
         }
     }
 

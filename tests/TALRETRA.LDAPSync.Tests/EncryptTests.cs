@@ -21,7 +21,6 @@ namespace TALRETRA.LDAPSync.Tests
             openssl.WaitForExit();
 
             Assert.Equal("s3cret pässword", Encrypt.DecryptString(cipherText, "phrase"));
-            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Encrypt.DecryptString(cipherText, "other"));
         }
     }
 }

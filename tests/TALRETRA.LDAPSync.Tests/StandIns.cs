@@ -15,8 +15,9 @@ using Xunit;
 namespace TALRETRA.LDAPSync.Tests
 {
     /// <summary>
-    /// Starts the Anywhere API stand-in once, at the address and with the user that App.config
-    /// names, and edits the program's settings file as an administrator would.
+    /// Starts the stand-ins once (the Anywhere API at the address and with the user that
+    /// App.config names, and slapd), and edits the program's settings file as an administrator
+    /// would.
     /// </summary>
     public static class StandIns
     {
@@ -32,11 +33,18 @@ namespace TALRETRA.LDAPSync.Tests
                 File.Copy(copied, settingsFile, true);
         }
 
+        // The Anywhere API stand-in runs in a process of its own, as the README starts it.
         private static readonly Lazy<bool> anywhereApi = new Lazy<bool>(() =>
         {
-            string[] args = { AnywhereClient.BaseURL + "/", ConfigurationManager.AppSettings["AAUser"], "anywhere-secret" };
-            new Thread(() => AnywhereApiStub.Program.Main(args)) { IsBackground = true }.Start();
-            Thread.Sleep(500);
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AnywhereApiStub.exe");
+            var process = Process.Start("mono", "\"" + stub + "\" " + AnywhereClient.BaseURL + "/ " + ConfigurationManager.AppSettings["AAUser"] + " anywhere-secret");
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                if (!process.HasExited)
+                    process.Kill();
+            };
+            for (int i = 0; i < 50 && AnywhereClient.GetToken().Result.access_token == null; i++)
+                Thread.Sleep(200);
             return true;
         });
 
