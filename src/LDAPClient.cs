@@ -63,11 +63,10 @@ namespace TALRETRA.LDAPSync
                         };
 
                         // Rows whose second column starts with "INTEGER" are skipped before
-                        // mapping. The record has to have at least two fields, otherwise the index
-                        // throws inside the reader.
+                        // mapping; a row with a single field has no second column and is read.
                         csv.Configuration.ShouldSkipRecord = record =>
                         {
-                            if (record[1].StartsWith("INTEGER")) return true;
+                            if (record.Length > 1 && record[1].StartsWith("INTEGER")) return true;
                             return false;
                         };
                         // GetRecords is lazy, so rows are only parsed while they are enumerated,
@@ -290,10 +289,10 @@ namespace TALRETRA.LDAPSync
 
                 try
                 {
-                    // The connection and the searcher are not disposed here; only the result
-                    // collection is.
-                    DirectoryEntry myLdapConnection = CreateDirectoryEntry();
-                    DirectorySearcher search = new DirectorySearcher(myLdapConnection);
+                    // The connection, the searcher and the result collection are disposed when
+                    // this block ends.
+                    using DirectoryEntry myLdapConnection = CreateDirectoryEntry();
+                    using DirectorySearcher search = new DirectorySearcher(myLdapConnection);
 
                     // Empty entries are dropped, so an empty setting adds no mail clause.
                     string[] mailDomains = syncConfig.AppSettings.Settings["VMRMailFilter"].Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

@@ -17,8 +17,9 @@ namespace TALRETRA.LDAPSync
 
 
         /// <summary>
-        /// OnDebug runs the service in console mode, and Sleep(-1) blocks forever, so
-        /// ServiceBase.Run below is never reached.
+        /// From a console, and under Mono (whose ServiceBase.Run does not run services), OnDebug
+        /// runs the service in console mode and Sleep(-1) blocks forever. Started by the service
+        /// control manager, ServiceBase.Run hands the service to it.
         /// </summary>
         static void Main()
         {
@@ -26,9 +27,12 @@ namespace TALRETRA.LDAPSync
             Helpers.LoggingHelper.logger.Info("Service Started | Logging is enabled");
             Helpers.LoggingHelper.logger.Info("****************************************************************************************************************************************");
 
-            var vogg = new RentatoAnywhereLDAPSyncService();
-            vogg.OnDebug();
-            System.Threading.Thread.Sleep(-1);
+            if (System.Environment.UserInteractive || System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+            {
+                var vogg = new RentatoAnywhereLDAPSyncService();
+                vogg.OnDebug();
+                System.Threading.Thread.Sleep(-1);
+            }
 
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]

@@ -21,7 +21,9 @@ namespace System.DirectoryServices
         Ascending = 0
     }
 
-    public class DirectoryEntry
+    // As in the framework, the entry and the searcher are components that their callers dispose;
+    // the stand-in opens and closes its connection inside FindAll, so they hold nothing more.
+    public class DirectoryEntry : ComponentModel.Component
     {
         /// <summary>LDAP://host[:port]/base DN</summary>
         public string Path { get; set; }
@@ -43,7 +45,7 @@ namespace System.DirectoryServices
         public SortDirection Direction { get; }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : ComponentModel.Component
     {
         private readonly DirectoryEntry searchRoot;
 
