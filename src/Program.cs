@@ -29,8 +29,8 @@ namespace TALRETRA.LDAPSync
 
             if (System.Environment.UserInteractive || System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
             {
-                var vogg = new RentatoAnywhereLDAPSyncService();
-                vogg.OnDebug();
+                var service = new RentatoAnywhereLDAPSyncService();
+                service.OnDebug();
                 System.Threading.Thread.Sleep(-1);
             }
 
