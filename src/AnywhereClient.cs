@@ -282,7 +282,7 @@ namespace TALRETRA.LDAPSync
         /// Sends a GET with an empty JSON body to the fixed string "myUrl" and returns null on any
         /// non-success status.
         /// </summary>
-        public  static async Task<GetConference> asdasdasd()
+        public  static async Task<GetConference> GetSingleConference()
         {
             using (var client = new HttpClient())
             {
