@@ -59,7 +59,7 @@ namespace TALRETRA.LDAPSync
 
                         csv.Configuration.MissingFieldFound = (headerNames, index, context) =>
                         {
-                            LoggingHelper.logger.Debug($"Field with names ['{string.Join("', '", headerNames ?? new string[0])}'] at index '{index}' was not found."); ;
+                            LoggingHelper.logger.Debug($"Field with names ['{string.Join("', '", headerNames ?? new string[0])}'] at index '{index}' was not found.");
                         };
 
                         // Rows whose second column starts with "INTEGER" are skipped before
@@ -163,7 +163,7 @@ namespace TALRETRA.LDAPSync
                             {
                                 if (userResults.GivenName != null)
                                 {
-                                    user.GivenName = userResults.GivenName.ToString();
+                                    user.GivenName = userResults.GivenName;
                                 }
                             }
                             catch (Exception ex)
@@ -226,7 +226,7 @@ namespace TALRETRA.LDAPSync
                                     // A guest PIN is only kept when its length equals the host
                                     // PIN's length. Otherwise it is replaced by a generated PIN of
                                     // the host PIN's length.
-                                    if ((LDAPGuestPIN.Length == LDAPHostPIN.Length))
+                                    if (LDAPGuestPIN.Length == LDAPHostPIN.Length)
                                     {
                                         LoggingHelper.logger.Debug("Got Guest Pin from CSV " + user.SAMAccountName);
                                     }
@@ -472,7 +472,7 @@ namespace TALRETRA.LDAPSync
                                 if (userResults.Properties[syncConfig.AppSettings.Settings["LDAPGuestPinAtribute"].Value][0].ToString() != "")
                                 {
                                     LDAPGuestPIN = userResults.Properties[syncConfig.AppSettings.Settings["LDAPGuestPinAtribute"].Value][0].ToString();
-                                    if ((LDAPGuestPIN.Length == LDAPHostPIN.Length))
+                                    if (LDAPGuestPIN.Length == LDAPHostPIN.Length)
                                     {
                                         LoggingHelper.logger.Debug("Got Guest Pin from LDAP " + user.SAMAccountName);
                                     }
